@@ -48,9 +48,9 @@ namespace HID_CardReader_Monitor
                         Port_Connection.Read(TempArray, 0, 1);
 
                         // The running CRC covers every raw byte as it arrives, including
-                        // delimiters and escape bytes. It can only equal Last_Message_Sent_CRC
-                        // when the port hands back the exact wire bytes this class last wrote, so
-                        // its own echo is recognised.
+                        // delimiters and escape bytes, and starts again after each complete frame.
+                        // It can only equal Last_Message_Sent_CRC when the port hands back the
+                        // exact wire bytes this class last wrote, so its own echo is recognised.
                         Current_In_Message_CRC = Calculate_CRC(Current_In_Message_CRC, TempArray[0]);
 
                         // Process the data packet and check for a complete mesasge and process the bytes
@@ -68,6 +68,7 @@ namespace HID_CardReader_Monitor
                             {
                                 // Refer up the stack...
                                 LED_RX_ON_TIMER = 5;
+                                Current_In_Message_CRC = 0;
                                 // The decoded payload stays in Incoming_Data_Buffer for the
                                 // caller. Bytes still unread remain in the port for the next call.
                                 return true;

@@ -157,6 +157,11 @@ namespace HID_CardReader_Monitor
             Assert.True(Enet3_Manager.Send_Enet3_Command(Pair.Host_Port, "A", false));
             Assert.False(Receive(Read_At_Device(8)));
             Assert.True(Receive(Device_Frame));
+
+            // The echo of the ACK sent in answer to a received message is ignored too.
+            Assert.True(Enet3_Manager.Send_Ack_Or_Nck(Pair.Host_Port, true));
+            Assert.False(Receive(Read_At_Device(5)));
+            Assert.True(Receive(Device_Frame));
         }
 
         [Fact]

@@ -312,7 +312,7 @@ namespace HID_CardReader_Monitor
 
         public static bool Is_Message_Is_NCK_Message()
         {
-            if ((Incoming_Data_Buffer.Count == 2) && (Incoming_Data_Buffer[0] == 0) && (Incoming_Data_Buffer[1] == 0xFF))
+            if ((Incoming_Data_Buffer.Count == 2) && (Incoming_Data_Buffer[0] == 0) && (Incoming_Data_Buffer[1] == 0))
             {
                 return true;
             }

@@ -171,7 +171,7 @@ namespace HID_CardReader_Monitor
             Assert.True(Enet3_Manager.Is_Message_Is_ACK_Message());
             Assert.False(Enet3_Manager.Is_Message_Is_NCK_Message());
 
-            Assert.True(Receive(0x3C, 0x00, 0xFF, 0xFF, 0x3E));
+            Assert.True(Receive(0x3C, 0x00, 0x00, 0x00, 0x3E));
             Assert.True(Enet3_Manager.Is_Message_Is_NCK_Message());
             Assert.False(Enet3_Manager.Is_Message_Is_ACK_Message());
 

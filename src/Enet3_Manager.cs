@@ -47,10 +47,14 @@ namespace HID_CardReader_Monitor
                         byte[] TempArray = new byte[1];
                         Port_Connection.Read(TempArray, 0, 1);
 
-                        // The running CRC covers every raw byte as it arrives, including
-                        // delimiters and escape bytes, and starts again after each complete frame.
+                        // The running CRC covers every raw byte of a frame as it arrives, including
+                        // delimiters and escape bytes, and starts again at each start byte.
                         // It can only equal Last_Message_Sent_CRC when the port hands back the
                         // exact wire bytes this class last wrote, so its own echo is recognised.
+                        if (TempArray[0] == 0x3C)
+                        {
+                            Current_In_Message_CRC = 0;
+                        }
                         Current_In_Message_CRC = Calculate_CRC(Current_In_Message_CRC, TempArray[0]);
 
                         // Process the data packet and check for a complete mesasge and process the bytes

@@ -162,6 +162,11 @@ namespace HID_CardReader_Monitor
             Assert.True(Enet3_Manager.Send_Ack_Or_Nck(Pair.Host_Port, true));
             Assert.False(Receive(Read_At_Device(5)));
             Assert.True(Receive(Device_Frame));
+
+            // Stray bytes before an echo are not part of its frame.
+            Assert.True(Enet3_Manager.Send_Enet3_Command(Pair.Host_Port, "A", false));
+            Assert.False(Receive(0x41));
+            Assert.False(Receive(Read_At_Device(8)));
         }
 
         [Fact]

@@ -355,7 +355,7 @@ namespace HID_CardReader_Monitor
                 // Both values shift right one bit per step, for eight steps per byte.
                 if ((Old_CRC ^ Value) % 2 > 0)
                 {
-                    Old_CRC = (ushort)((ushort)(Old_CRC >> 1) ^ 0x1021);
+                    Old_CRC = (ushort)((Old_CRC >> 1) ^ 0x1021);
                 }
                 else
                 {

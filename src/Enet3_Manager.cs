@@ -72,7 +72,6 @@ namespace HID_CardReader_Monitor
                             {
                                 // Refer up the stack...
                                 LED_RX_ON_TIMER = 5;
-                                Current_In_Message_CRC = 0;
                                 // The decoded payload stays in Incoming_Data_Buffer for the
                                 // caller. Bytes still unread remain in the port for the next call.
                                 return true;
